@@ -1,10 +1,8 @@
 using TORLATIX.Core;
 using TORLATIX.ValvaRia.Business;
 using TORLATIX.ValvaRia.Database;
-using TORLATIX.ValvaRia.Database.E_Tables;
 using System;
 using System.Drawing;
-using TORLATIX.ValvaRia.Data.Models;
 using System.Data.SqlClient;
 #if !USE_EF5
 using DbEntityEntry = System.Data.Entity.Infrastructure.DbEntityEntry;

@@ -5,9 +5,6 @@ using FoxSDK;
 
 using TORLATIX.Core;
 using TORLATIX.ValvaRia.Business;
-using TORLATIX.ValvaRia.Filter;
-using TORLATIX.ValvaRia.Gui;
-using ValvaRiaMediaDistribution;
 
 namespace TORLATIX.ValvaRia.MediaDistribution
 {

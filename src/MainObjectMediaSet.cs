@@ -1,4 +1,3 @@
-using TORLATIX.ValvaRia.Data.Models;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,15 +1,12 @@
 using TORLATIX.Data;
 using TORLATIX.Core;
 using TORLATIX.Core.Logs;
-using TORLATIX.Core.LOGIC;
-using TORLATIX.Core.UI;
+using MessageDialogs = TORLATIX.Core.UI.MessageDialogs;
 using TORLATIX.ValvaRia.Business;
 using TORLATIX.ValvaRia.CommonBase;
 using TORLATIX.ValvaRia.Database;
-using TORLATIX.ValvaRia.Data;
 using TORLATIX.ValvaRia.Data.EF;
 using TORLATIX.ValvaRia.MediaRenaming;
-using TORLATIX.ValvaRia.MediaRenaming.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

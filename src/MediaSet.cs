@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TORLATIX.ValvaRia.Business;
-using TORLATIX.ValvaRia.Data;
 using TORLATIX.ValvaRia.Data.EF;
 using TORLATIX.Data;
 namespace TORLATIX.ValvaRia.MediaDistribution
