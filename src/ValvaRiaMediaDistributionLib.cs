@@ -11,7 +11,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             // root C:\P gives "a\b". A path outside root gives null.
             if (filePath.StartsWith(root))
             {
-                return Path.GetDirectoryName(filePath).Substring(root.Length).Trim('\\');
+                return Path.GetDirectoryName(filePath).Substring(root.Length).Trim(Path.DirectorySeparatorChar);
             }
             return null;
         }
