@@ -393,7 +393,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                           fileInfo.Target = Path.Combine(secMedia.obsMM.OMM_FilePath, secMedia.obsMM.OMM_FileName);
                         else
                         {
-                          fileInfo.Target = Path.Combine(projName, "Video\\Sec", secMedia.obsMM.OMM_FileName);
+                          fileInfo.Target = Path.Combine(projName, "Video", "Sec", secMedia.obsMM.OMM_FileName);
                           fileInfo.IsLaserScan = secMedia.observation.V_OBS_LaserScan;
                         }
                         
@@ -414,7 +414,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                       case "PI4":
                       case "PI5":
                       case "PI6":
-                        fileInfo.Target = Path.IsPathRooted(secMedia.obsMM.OMM_FilePath) ? Path.Combine(secMedia.obsMM.OMM_FilePath, secMedia.obsMM.OMM_FileName) : Path.Combine(projName, @"Picture\Sec", secMedia.obsMM.OMM_FileName);
+                        fileInfo.Target = Path.IsPathRooted(secMedia.obsMM.OMM_FilePath) ? Path.Combine(secMedia.obsMM.OMM_FilePath, secMedia.obsMM.OMM_FileName) : Path.Combine(projName, "Picture", "Sec", secMedia.obsMM.OMM_FileName);
                         if(!projectItem.Value.PictureFiles.ContainsKey(fileInfo.Target.ToUpperInvariant()))
                         {
                           projectItem.Value.PictureFiles.Add(fileInfo.Target.ToUpperInvariant(), fileInfo);
@@ -427,7 +427,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                         // Scan entries point at a folder under Module\ScanEx. AddScanLink ties
                         // that folder to the object, so GetOtherFiles can group the scan files
                         // with it.
-                        fileInfo.Target = Path.Combine(projName ,@"Module\ScanEx", secMedia.obsMM.OMM_FilePath);
+                        fileInfo.Target = Path.Combine(projName, "Module", "ScanEx", secMedia.obsMM.OMM_FilePath);
                         fileInfo.IsScanHeader = true;
                         fileInfo.FolderStage = FolderStageType.Default;
 
@@ -494,7 +494,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                           fileInfo.Target = Path.Combine(nodMedia.obsMM.OMM_FilePath, nodMedia.obsMM.OMM_FileName);
                         else
                         {
-                          fileInfo.Target = Path.Combine(projName, "Video\\Nod", nodMedia.obsMM.OMM_FileName);
+                          fileInfo.Target = Path.Combine(projName, "Video", "Nod", nodMedia.obsMM.OMM_FileName);
                           fileInfo.IsLaserScan = nodMedia.observation.V_OBS_LaserScan;
                         }
                         
@@ -513,7 +513,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                       case "PI4":
                       case "PI5":
                       case "PI6":
-                        fileInfo.Target = Path.IsPathRooted(nodMedia.obsMM.OMM_FilePath) ? Path.Combine(nodMedia.obsMM.OMM_FilePath, nodMedia.obsMM.OMM_FileName) : Path.Combine(projName, @"Picture\Nod", nodMedia.obsMM.OMM_FileName);
+                        fileInfo.Target = Path.IsPathRooted(nodMedia.obsMM.OMM_FilePath) ? Path.Combine(nodMedia.obsMM.OMM_FilePath, nodMedia.obsMM.OMM_FileName) : Path.Combine(projName, "Picture", "Nod", nodMedia.obsMM.OMM_FileName);
                         if(!projectItem.Value.PictureFiles.ContainsKey(fileInfo.Target.ToUpperInvariant()))
                         {
                           projectItem.Value.PictureFiles.Add(fileInfo.Target.ToUpperInvariant(), fileInfo);
@@ -523,7 +523,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
                         break;
                       case "SCA":
-                        fileInfo.Target = Path.Combine(projName ,@"Module\ScanEx", nodMedia.obsMM.OMM_FilePath);
+                        fileInfo.Target = Path.Combine(projName, "Module", "ScanEx", nodMedia.obsMM.OMM_FilePath);
                         fileInfo.FolderStage = FolderStageType.Default;
                         fileInfo.IsScanHeader = true;
                         
@@ -884,7 +884,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       foreach (var srcFilePath in Directory.EnumerateFiles(srcPath, "*", SearchOption.AllDirectories))
       {
         // The part after "Misc\Docu\" is the relative path. The + 1 skips the separator.
-        string substring = srcFilePath.Substring(srcFilePath.IndexOf(@"Misc\Docu", StringComparison.OrdinalIgnoreCase) + @"Misc\Docu".Length + 1);
+        string substring = srcFilePath.Substring(srcFilePath.IndexOf(Path.Combine("Misc", "Docu"), StringComparison.OrdinalIgnoreCase) + @"Misc\Docu".Length + 1);
         var destPath = Path.Combine(destinationPath, substring);
         if (!File.Exists(destPath))
         {
@@ -1203,9 +1203,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             try
             {
               // This sets up the project folder tree on the new disk. It takes the first segment
-              // of file.Target, which is the project folder name. A target with no backslash makes
+              // of file.Target, which is the project folder name. A target with no separator makes
               // Substring throw, and the empty catch then skips the tree setup.
-              V9FileStructure _fileStructure= new V9FileStructure(Path.Combine(m_dstDiskFolder, projDir.Substring(1), file.Target.Substring(0, file.Target.IndexOf('\\'))));
+              V9FileStructure _fileStructure= new V9FileStructure(Path.Combine(m_dstDiskFolder, projDir.Substring(1), file.Target.Substring(0, file.Target.IndexOf(Path.DirectorySeparatorChar))));
               _fileStructure.Create();
             }
             catch { }
@@ -1437,7 +1437,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                   // Expand fileinformation to projects/ project_name/...
                   // This information will imported while distribution.
                   //--------------------------------------  
-                  string tempPath = dstFilePath.Replace(m_dstDiskFolder + "\\", "");
+                  string tempPath = dstFilePath.Replace(m_dstDiskFolder + "\\", "").Replace(m_dstDiskFolder + Path.DirectorySeparatorChar, "");
                   tempPath = m_currentDisk.Name+"="+tempPath+","+fileSize.ToString()+
                     ", OBJ="+file.ObjectName+", JOB="+file.JobName+", INS="+file.InspectionName+", LOC="+file.Location1+", LOC="+file.Location2;
                 
@@ -1615,7 +1615,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         {
           ProgressNumber(".");
           target = fInfo.FullName.Substring(idx).Replace(MEDIADISTRIBUTION, targetDir);
-          if (target.StartsWith("\\"))
+          if (target.StartsWith(Path.DirectorySeparatorChar.ToString()))
             target = target.Substring(1);
           
           MediaSet.FileItem fileInfo = new MediaSet.FileItem();
@@ -1682,10 +1682,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         var srcPath = srcDestDir.Key;
         var destPath = srcDestDir.Value;
 
-        if(!Directory.Exists(srcPath) || srcPath.EndsWith(@"\TORLATIX\Common\Images") )
+        if(!Directory.Exists(srcPath) || srcPath.EndsWith(@"\TORLATIX\Common\Images".Replace('\\', Path.DirectorySeparatorChar)) )
           continue;
         bool isCommonReports = false;
-        if (srcPath.EndsWith(@"Common\Reports"))
+        if (srcPath.EndsWith(Path.Combine("Common", "Reports")))
         {
           isCommonReports = true;
         }
@@ -1695,7 +1695,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
           string file = files[i];
           // Report subfolders whose eighth path part is numeric are skipped. This depends on how
           // deep the installed path is.
-          var partOf = CoreLib.PartOf(8, file, @"\", false);
+          var partOf = CoreLib.PartOf(8, file, Path.DirectorySeparatorChar.ToString(), false);
           if (isCommonReports && CoreLib.IsDigit(partOf))
             continue;
           if (FILES_TO_EXCLUDE.Any(x => file.EndsWith(x)))
@@ -1760,8 +1760,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             
             // The target becomes "projName\<path after project folder>". It drops the source
             // project folder, so a renamed project root still maps to its own name.
-            target = fileInfo.FullName.Replace(pathRoot+"\\", "");
-            target = Path.Combine(pathProj, target.Substring(target.IndexOf('\\')+1));
+            target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
+            target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
 
             try
             {
@@ -1818,8 +1818,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                         
             ProgressNumber(".");
             
-            target = fileInfo.FullName.Replace(pathRoot+"\\", "");
-            target = Path.Combine(pathProj, target.Substring(target.IndexOf('\\')+1));
+            target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
+            target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
 
             MediaSet.FileItem fileFromList;
             if(projFile.PictureFiles.TryGetValue(target.ToUpperInvariant(), out fileFromList) || projFile.PictureFiles.TryGetValue(fileInfo.FullName.ToUpperInvariant(), out fileFromList))
@@ -1892,8 +1892,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
             ProgressNumber(".");
             
-            target = fileInfo.FullName.Replace(pathRoot+"\\", "");
-            target = Path.Combine(pathProj, target.Substring(target.IndexOf('\\')+1));
+            target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
+            target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
 
             MediaSet.FileItem fileFromList;
             if(projFile.VideoFiles.TryGetValue(target.ToUpperInvariant(), out fileFromList) || projFile.VideoFiles.TryGetValue(fileInfo.FullName.ToUpperInvariant(), out fileFromList))
@@ -1949,18 +1949,18 @@ namespace TORLATIX.ValvaRia.MediaDistribution
           {
             // Scan and laser files are added to the object whose scan folder they sit in, so they
             // go onto that object's disk. Files with no link are dropped.
-            if (file.IndexOf("\\Module\\ScanEx\\", 0, StringComparison.OrdinalIgnoreCase) >= 0 || file.IndexOf("\\Module\\Laser\\", 0, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (file.IndexOf("\\Module\\ScanEx\\".Replace('\\', Path.DirectorySeparatorChar), 0, StringComparison.OrdinalIgnoreCase) >= 0 || file.IndexOf("\\Module\\Laser\\".Replace('\\', Path.DirectorySeparatorChar), 0, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-              bool isLaser = file.IndexOf("\\Module\\Laser\\", 0, StringComparison.OrdinalIgnoreCase) >= 0;
-              var laserScanDirOfObs = this.ScanKey(projName, file, isLaser ? "Module\\Laser" : "Module\\ScanEx");
+              bool isLaser = file.IndexOf("\\Module\\Laser\\".Replace('\\', Path.DirectorySeparatorChar), 0, StringComparison.OrdinalIgnoreCase) >= 0;
+              var laserScanDirOfObs = this.ScanKey(projName, file, isLaser ? Path.Combine("Module", "Laser") : Path.Combine("Module", "ScanEx"));
 
               Guid mainObjectId;
               if (!string.IsNullOrEmpty(laserScanDirOfObs) && projFile.ObjectsMedia.ScanObjectLinks.TryGetValue(laserScanDirOfObs, out mainObjectId))
               {
                 fileInfo = new FileInfo(file);
                 ProgressNumber(".");
-                target = fileInfo.FullName.Replace(pathRoot+"\\", "");
-                target = Path.Combine(pathProj, target.Substring(target.IndexOf('\\')+1));
+                target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
+                target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
                 MediaSet.FileItem file1;
                 if (projFile.ObjectsMedia[mainObjectId].ContainsKey(target.ToUpperInvariant()))
                 {
@@ -1991,12 +1991,12 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 }
               }
             }
-            else if (file.IndexOf("\\Misc\\Report\\", 0, StringComparison.OrdinalIgnoreCase) < 0 && file.IndexOf("\\Module\\CleverScan\\", 0, StringComparison.OrdinalIgnoreCase) < 0)
+            else if (file.IndexOf("\\Misc\\Report\\".Replace('\\', Path.DirectorySeparatorChar), 0, StringComparison.OrdinalIgnoreCase) < 0 && file.IndexOf("\\Module\\CleverScan\\".Replace('\\', Path.DirectorySeparatorChar), 0, StringComparison.OrdinalIgnoreCase) < 0)
             {
               fileInfo = new FileInfo(file);
               ProgressNumber(".");
-              target = fileInfo.FullName.Replace(pathRoot+"\\", "");
-              target = Path.Combine(pathProj, target.Substring(target.IndexOf('\\')+1));
+              target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
+              target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
 
               MediaSet.FileItem file1;
               if (projFile.OtherFiles.ContainsKey(target.ToUpperInvariant()))
@@ -2036,13 +2036,13 @@ namespace TORLATIX.ValvaRia.MediaDistribution
     {
       if (!string.IsNullOrEmpty(path))
       {
-        int filterStart = path.IndexOf(@"\"+mask, 0, StringComparison.OrdinalIgnoreCase);
+        int filterStart = path.IndexOf(Path.DirectorySeparatorChar+mask, 0, StringComparison.OrdinalIgnoreCase);
         if (filterStart >= 0)
         {
           filterStart++;
           // The search starts after "\mask" plus one character, so it finds the separator at the
           // end of the first subfolder.
-          int filterEnd = path.IndexOf(@"\", filterStart + mask.Length + 1);
+          int filterEnd = path.IndexOf(Path.DirectorySeparatorChar, filterStart + mask.Length + 1);
           if (filterEnd > 0)
           {
             var result = Path.Combine(origName, path.Substring(filterStart, filterEnd - filterStart));
