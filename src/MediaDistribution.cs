@@ -1097,9 +1097,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 {
                   WriteErrorText("****** Missing template ["+tplPK.ToString()+"]\n");
                   WriteProcessText("****** Missing template ["+tplPK.ToString()+"]\n", true);
-                  // A missing template is logged, but m_errorHappens is set to false. This also
-                  // clears any earlier error flag.
-                  m_errorHappens = false;
+                  // A missing template is logged, and the set then counts as distributed with
+                  // errors.
+                  m_errorHappens = true;
                 }
               }
               
