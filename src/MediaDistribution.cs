@@ -762,7 +762,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             // default message.
             if (!GetLightViewerDataFiles(m_userDatabase, projectItem, out errormsg))
             {
-              ReportAndCleanAfterUnsuccessfulDistribution(errormsg);
+              if (errormsg == null) ReportAndCleanAfterUnsuccessfulDistribution(); else ReportAndCleanAfterUnsuccessfulDistribution(errormsg);
               
               return m_errorHappens;
             }
