@@ -884,7 +884,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       foreach (var srcFilePath in Directory.EnumerateFiles(srcPath, "*", SearchOption.AllDirectories))
       {
         // The part after "Misc\Docu\" is the relative path. The + 1 skips the separator.
-        string substring = srcFilePath.Substring(srcFilePath.IndexOf(Path.Combine("Misc", "Docu"), StringComparison.OrdinalIgnoreCase) + @"Misc\Docu".Length + 1);
+        string substring = srcFilePath.Substring(srcFilePath.IndexOf(@"Misc\Docu", StringComparison.OrdinalIgnoreCase) + @"Misc\Docu".Length + 1);
         var destPath = Path.Combine(destinationPath, substring);
         if (!File.Exists(destPath))
         {
@@ -1660,7 +1660,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Master"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Master")));
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Catalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs")));
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Templates"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Templates")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Catalogs\\MethodCatalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs\\MethodCatalogs")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Catalogs", "MethodCatalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs", "MethodCatalogs")));
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Metas"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Metas")));
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Modules"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Modules")));
       result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Config"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Config")));

@@ -68,5 +68,23 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
             Assert.True(File.Exists(set.OnDisk(1, @"Projects\Demo\Picture\Sec\small.jpg")));
             Assert.Contains("huge.jpg", File.ReadAllText(distribution.ProcessLogFile));
         }
+
+        [Fact]
+        public void BringsAllDocumentsOfTheOriginalProject()
+        {
+            var set = new SampleSet();
+            string original = set.AddProject("Demo");
+            SampleSet.WriteFile(Path.Combine(original, "Misc", "Docu", "sub", "d.txt"), 10);
+            // A filtered copy of the project, which lacks the original's documents.
+            MediaSet.ProjectItem project = set.MediaSet.Projects["Demo"];
+            project.PROJ_Root = original + "_Filtered";
+            Directory.CreateDirectory(Path.Combine(project.PROJ_Root, "DB"));
+            File.Copy(set.Database("Demo"), Path.Combine(project.PROJ_Root, "DB", "Demo.db3"));
+            project.PROJ_IncludeAllDocuments = true;
+
+            set.Distribute(set.NewDistribution(1000000));
+
+            Assert.True(File.Exists(set.OnDisk(1, @"Projects\Demo_Filtered\Misc\Docu\sub\d.txt")));
+        }
     }
 }
