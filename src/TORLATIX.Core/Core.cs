@@ -61,14 +61,9 @@ namespace TORLATIX.Core
         public TORLATIXGeneralException(string source, string function, int number, string message, Exception inner)
             : base(message, inner)
         {
-            Source = source;
-            Function = function;
-            Number = number;
+            Source = source + "." + function;
+            HResult = number;
         }
-
-        public string Function { get; }
-
-        public int Number { get; }
 
         public object[] TextParams { get; set; }
 

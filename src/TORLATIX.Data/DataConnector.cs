@@ -38,12 +38,11 @@ namespace TORLATIX.Data
             Connection = new SqliteConnection("Data Source=" + FilePath + ";Version=3;BinaryGUID=False;FailIfMissing=True");
             Connection.Open();
             m_ownsConnection = true;
-            Name = Path.GetFileNameWithoutExtension(FilePath);
         }
 
         /// <summary>
-        /// A named connector over the parent's open database; unless shared is false, closing it
-        /// leaves the parent's connection open.
+        /// A connector over the parent's open database, named after the part of the program that
+        /// uses it; unless shared is false, closing it leaves the parent's connection open.
         /// </summary>
         public DataConnector(DataConnector parent, string name, bool shared)
         {
@@ -51,10 +50,7 @@ namespace TORLATIX.Data
             FilePath = parent.FilePath;
             Connection = parent.Connection;
             m_ownsConnection = !shared;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public DatabaseType DatabaseType { get; }
 

@@ -109,7 +109,7 @@ namespace TORLATIX.ValvaRia.Data.EF
 
         private static PropertyInfo[] Columns(Type type)
         {
-            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && p.GetSetMethod() != null).ToArray();
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.GetSetMethod() != null).ToArray();
         }
 
         private static object ToProperty(object value, Type type)
