@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using TORLATIX.Core;
 using TORLATIX.ValvaRia.CommonBase;
 using TORLATIX.ValvaRia.Database;
 using Xunit;
@@ -23,7 +24,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
             m_distribution.DistributeAsLightVersion = true;
             m_distribution.LightViewerPath = Path.Combine(m_set.Root, "light");
             m_distribution.CleverScanPath = Path.Combine(m_set.Root, "cleverscan");
-            DeleteFolder(DispatcherFolder);
+            CoreLib.DeleteDirectory(DispatcherFolder);
             // The calling program's dispatcher builds the viewer data of the open project database.
             MediaDistribution.OnDispatcher = (sender, type, option, args) =>
             {
@@ -37,13 +38,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
         public void Dispose()
         {
             MediaDistribution.OnDispatcher = null;
-            DeleteFolder(DispatcherFolder);
-        }
-
-        private static void DeleteFolder(string folder)
-        {
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            CoreLib.DeleteDirectory(DispatcherFolder);
         }
 
         [Fact]
