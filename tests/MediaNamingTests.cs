@@ -58,6 +58,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
             var lib = new ValvaRiaMediaDistributionLib();
             Assert.Equal(Path.Combine("Picture", "Sec"), lib.GetSubDir(Path.Combine(root, "Picture", "Sec", "a.jpg"), root));
             Assert.Null(lib.GetSubDir(Path.Combine(Path.GetTempPath(), "Other", "a.jpg"), root));
+            // A sibling folder whose name begins with the root's name is outside it too.
+            Assert.Null(lib.GetSubDir(Path.Combine(root + "2", "a.jpg"), root));
         }
     }
 }
