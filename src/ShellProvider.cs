@@ -89,13 +89,12 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         /// <param name="sPath">path to delete</param>
         /// <param name="bMoveToBin">move do recycle bin</param>
         /// <param name="bWithDialog">shows dialog</param>
-        public void Delete(string sPath, bool bMoveToBin, bool bWithDialog)
+        /// <returns>0 on success, else the shell's error code</returns>
+        public int Delete(string sPath, bool bMoveToBin, bool bWithDialog)
         {
             // FOF_ALLOWUNDO sends the deleted items to the Recycle Bin. FOF_NOCONFIRMATION
             // suppresses the confirmation prompt only when no dialog is wanted.
-            RunFileOperation(sPath, string.Empty, FO_Func.FO_DELETE,(bMoveToBin == true ? FILEOP_FLAGS_ENUM.FOF_ALLOWUNDO : 0) | (bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0));
-
-            return;
+            return RunFileOperation(sPath, string.Empty, FO_Func.FO_DELETE,(bMoveToBin == true ? FILEOP_FLAGS_ENUM.FOF_ALLOWUNDO : 0) | (bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0));
         }
         /// <summary>
         /// Move file or folder
@@ -103,11 +102,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         /// <param name="sSource">source path</param>
         /// <param name="sDestination">destination path</param>
         /// <param name="bWithDialog">with dialog</param>
-        public void Move(string sSource, string sDestination, bool bWithDialog)
+        /// <returns>0 on success, else the shell's error code</returns>
+        public int Move(string sSource, string sDestination, bool bWithDialog)
         {
-            RunFileOperation(sSource, sDestination, FO_Func.FO_MOVE, bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0);
-
-            return;
+            return RunFileOperation(sSource, sDestination, FO_Func.FO_MOVE, bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0);
         }
         /// <summary>
         /// Copy file or folder
@@ -115,13 +113,12 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         /// <param name="sSource">source path</param>
         /// <param name="sDestination">destination path</param>
         /// <param name="bWithDialog">with dialog</param>
-        public void Copy(string sSource, string sDestination, bool bWithDialog)
+        /// <returns>0 on success, else the shell's error code</returns>
+        public int Copy(string sSource, string sDestination, bool bWithDialog)
         {
-            // Ignores bWithDialog and always asks for a simple progress display without
-            // FOF_NOCONFIRMATION, so the shell may still prompt on overwrite.
-            RunFileOperation(sSource, sDestination, FO_Func.FO_COPY, FILEOP_FLAGS_ENUM.FOF_SIMPLEPROGRESS);
-
-            return;
+            // A simple progress display; FOF_NOCONFIRMATION suppresses the overwrite prompt only
+            // when no dialog is wanted.
+            return RunFileOperation(sSource, sDestination, FO_Func.FO_COPY, FILEOP_FLAGS_ENUM.FOF_SIMPLEPROGRESS | (bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0));
         }
 
         /// <summary>
@@ -130,11 +127,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         /// <param name="sSource">source path</param>
         /// <param name="sDestination">destination path</param>
         /// <param name="bWithDialog">with dialog</param>
-        public void Rename(string sSource, string sDestination, bool bWithDialog)
+        /// <returns>0 on success, else the shell's error code</returns>
+        public int Rename(string sSource, string sDestination, bool bWithDialog)
         {
-            RunFileOperation(sSource, sDestination, FO_Func.FO_RENAME, bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0);
-
-            return;
+            return RunFileOperation(sSource, sDestination, FO_Func.FO_RENAME, bWithDialog == false ? FILEOP_FLAGS_ENUM.FOF_NOCONFIRMATION : 0);
         }
 
         #endregion
@@ -162,8 +158,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             oFileOpStruct.pTo = sDestination + '\0';
             oFileOpStruct.fFlags = flags;
             
-            // The shell's return code is returned here, but the public methods discard it, so a
-            // failed operation is not reported to their callers.
+            // The shell's return code is handed on by the public methods: 0 on success.
             return SHFileOperation(ref oFileOpStruct);
         }
         #endregion

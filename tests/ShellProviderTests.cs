@@ -25,7 +25,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
         public void CopiesAFileIntoAFolderAndAFolderToANewName()
         {
             string target = Directory.CreateDirectory(Path.Combine(m_root, "target")).FullName;
-            m_shell.Copy(m_file, target, false);
+            Assert.Equal(0, m_shell.Copy(m_file, target, false));
             m_shell.Copy(m_folder, Path.Combine(m_root, "copy"), false);
 
             Assert.Equal("a", File.ReadAllText(Path.Combine(target, "a.txt")));
@@ -77,11 +77,12 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
             string[] before = Entries(m_root, SearchOption.AllDirectories);
             WithHome(m_root, () =>
             {
-                m_shell.Copy(missing, m_folder, false);
-                m_shell.Move(missing, m_folder, false);
-                m_shell.Rename(missing, Path.Combine(m_root, "b.txt"), false);
-                m_shell.Delete(missing, true, false);
-                m_shell.Delete(missing, false, false);
+                // Each call hands the shell's error code back to its caller.
+                Assert.NotEqual(0, m_shell.Copy(missing, m_folder, false));
+                Assert.NotEqual(0, m_shell.Move(missing, m_folder, false));
+                Assert.NotEqual(0, m_shell.Rename(missing, Path.Combine(m_root, "b.txt"), false));
+                Assert.NotEqual(0, m_shell.Delete(missing, true, false));
+                Assert.NotEqual(0, m_shell.Delete(missing, false, false));
             });
 
             Assert.Equal(before, Entries(m_root, SearchOption.AllDirectories));
