@@ -61,12 +61,16 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 Options.VolumeLabel = disk;
                 // Ordner in CD-ROM einbinden
                 AddDir(folder, "\\", "*");
+                if (HasError())
+                    return;
                 // A null files array only burns the folder.
                 foreach(string f in files ?? new string[0])
                 {
                     // Extra files go to the disc root under their own file name, next to the
                     // folder contents.
                     AddFile(f, "\\", Path.GetFileName(f));
+                    if (HasError())
+                        return;
                 }
                 // dieser Aufruf kopiert Dateien in den Cache-Speicher und
                 // bereitet den Brennvorgang im Quick-= und Enhanced-Modus vor
