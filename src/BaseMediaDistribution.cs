@@ -229,10 +229,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         /// </summary>
         protected ProcessLogger OpenProcessLogger(string filePath, bool redirectProcessLog = false)
         {
+            CloseProcessLogger();
             m_redirectProcessLog = redirectProcessLog;
             if (!m_redirectProcessLog)
             {
-                CloseProcessLogger();
                 try
                 {
                     m_processLogger = new ProcessLogger();
