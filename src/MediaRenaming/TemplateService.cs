@@ -175,7 +175,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 
 		/// <summary>
 		/// Resolves a field to its display text; section types are tried first, then node types,
-		/// then any column bound to the field.
+		/// then, for other types, any column bound to the field.
 		/// </summary>
 		public string GetCorrectValue(string fieldName, BaseObjects source)
 		{
@@ -197,7 +197,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 
 			// Fallback for source types that are neither section nor node types: the first column
 			// bound to the field, whatever its prefix.
-			dataSourceName = ExtractDataSourceNameForObject(fieldName);
+			Type type = source.GetType();
+			if (type != typeof(SecInspection) && type != typeof(Section) && type != typeof(SecObservation) && type != typeof(SecObsMM) &&
+				type != typeof(NodeInspection) && type != typeof(Node) && type != typeof(NodeObservation) && type != typeof(NodeObsMM))
+				dataSourceName = ExtractDataSourceNameForObject(fieldName);
 
 			if (dataSourceName != null)
 				return GetValueFromDataSource(dataSourceName, fieldName, source);
