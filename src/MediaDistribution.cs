@@ -273,11 +273,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         foreach (var projectItem in this.MediaSet.Projects.Where(r=>r.Value.PROJ_Disperse))
         {
           //Preparing Documents
-          if (projectItem.Value.PROJ_IncludeAllDocuments)
+          // Only a root that holds OrigName shows where the original project is.
+          if (projectItem.Value.PROJ_IncludeAllDocuments && projectItem.Value.PROJ_Root.IndexOf(projectItem.Value.PROJ_OrigName) >= 0)
           {
             // The source path of Docu is the part of PROJ_Root up to PROJ_OrigName, then
-            // OrigName\Misc\Docu. IndexOf returns -1 when OrigName is not in PROJ_Root, and
-            // Substring then throws.
+            // OrigName\Misc\Docu.
             string docuDbPath = Path.Combine(
               Path.Combine(
                 projectItem.Value.PROJ_Root.Substring(0,
@@ -332,8 +332,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 try
                 { 
                   // This is an inner join of sections, inspections, observations and media.
-                  // Sections with no observation media give no rows. Any error in the block is
-                  // swallowed, and the section media for the project is then incomplete.
+                  // Sections with no observation media give no rows. An error in the block is
+                  // logged, and the section media for the project is then incomplete.
                   var sectionInfos = userDatabase.SECTIONS("", "T0.OBJ_SortOrder", 0, 0).Join(userDatabase.SECINSPS("", "T0.INS_SortOrder", 0, 0), r1 => r1.OBJ_PK, r2 => r2.INS_Section_FK, (r1, r2) => new { r1, r2 })
                      .Join(userDatabase.SECOBSS("", "T0.OBS_Distance", 0, 0), r1 => r1.r2.INS_PK, r3 => r3.OBS_Inspection_FK, (r1, r3) => new { r1, r3 })
                      .Join(userDatabase.SECOBSMMS(), r2 => r2.r3.OBS_PK, r4 => r4.OMM_Observation_FK, (r2, r4) => new { section = r2.r1.r1, inspection = r2.r1.r2, observation = r2.r3, obsMM = r4 });
@@ -356,9 +356,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                     if (secMedia.inspection.INS_Job_FK != null)
                     {
                       job = Array.Find(jobs, j => j.JOB_PK == secMedia.inspection.INS_Job_FK.Value);
-                      // Array.Find returns null when the job is not found. JOB_Key then throws,
-                      // and the empty catch drops the rest of the section media.
-                      fileInfo.JobName = job.JOB_Key;
+                      // Array.Find returns null when the job is not found; the media then has no
+                      // job name.
+                      fileInfo.JobName = job?.JOB_Key;
                     }
                     
                     fileInfo.InspectionDir = secMedia.inspection.INS_InspectionDir;
@@ -444,8 +444,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                     }
                   }
                 }
-                catch
+                catch (Exception ex)
                 {
+                  WriteErrorText("Section media of project ["+projectItem.Value.PROJ_Name+"] could not be collected.", ex);
                 }
 
                 try
@@ -470,7 +471,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                     if (nodMedia.inspection.INS_Job_FK != null)
                     {
                       job = Array.Find(jobs, j => j.JOB_PK == nodMedia.inspection.INS_Job_FK.Value);
-                      fileInfo.JobName = job.JOB_Key;
+                      fileInfo.JobName = job?.JOB_Key;
                     }
                     
                     if (nodMedia.inspection.INS_Operator_REF != null)
@@ -549,8 +550,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                     }
                   }
                 }
-                catch
+                catch (Exception ex)
                 {
+                  WriteErrorText("Node media of project ["+projectItem.Value.PROJ_Name+"] could not be collected.", ex);
                 }
                 
                 List<DOCU> pictures = userDatabase.DOCUS().Where(d => d.DOC_Type == "PRJ_PI").ToList();
@@ -647,9 +649,10 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
                 ProgressMessage("\n", Color.Black, FontStyle.Regular);
 
-                // The CleverScan program files are added only for light viewer sets whose project
-                // has an export.x3d file.
-                if (DistributeAsLightVersion && projectItem.Value.OtherFiles.Any(f => f.Key.ToUpper().Contains("EXPORT.X3D")))
+                // The CleverScan program files are added, once, only for light viewer sets whose
+                // project has an export.x3d file.
+                if (DistributeAsLightVersion && projectItem.Value.OtherFiles.Any(f => f.Key.ToUpper().Contains("EXPORT.X3D"))
+                    && !this.MediaSet.SystemFiles.Any(f => f.Target.StartsWith(MEDIA_DIR_CLEVERSCAN)))
                 {
                   GetSystemFilesOfCleverScan();
                 }
@@ -663,10 +666,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             if (projectItem.Value.PROJ_DbType == DatabaseType.SQLite)
             {
               // SQLite can keep file handles open until its objects are finalized, so this keeps
-              // collecting and pumping events until the temporary folder can be deleted. The loop
-              // never ends if the delete keeps failing.
+              // pumping events until the temporary folder can be deleted, for at most ten seconds;
+              // then the folder is left, as for the other database types.
               GC.Collect();
-              while (!CoreLib.DeleteDirectory(tmpDbPath))
+              DateTime giveUp = DateTime.Now.AddSeconds(10);
+              while (!CoreLib.DeleteDirectory(tmpDbPath) && DateTime.Now < giveUp)
               {
                 Core.Core.DoEvents();
               }
@@ -909,6 +913,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       WriteErrorText(msg);
       this.CloseErrorLogger();
 
+      m_userDatabase?.Dispose();
+      m_userDatabase = null;
+      m_userConn?.Close();
+      m_userConn = null;
+
       if (m_mediaLogger != null)
       {
         m_mediaLogger.Close();
@@ -943,6 +952,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
           else
           {
             File.Copy(file.FilePath, dstFile.FullName);
+            m_dstDiskUsedSize += file.FileSize;
+            remainingSize -= file.FileSize;
           }
 
           ProgressSize(file.FileSize);
@@ -1348,6 +1359,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                       break;
                     
                     nodMedia.OMM_TargetDisk = m_currentDisk.Name;
+                    if (file.IsScanHeader)
+                    {
+                      m_userDatabase.Update(nodMedia);
+                      continue;
+                    }
                     //OMM_Type = 'CLI'
                     if (nodMedia.OMM_Type == "CLI")
                     {
@@ -1554,7 +1570,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
     private void CopyCleverScanFiles(string dstFilePath, string srcFilePath)
     {
       //CleverScan project?
-      if (Path.GetFileName(dstFilePath)!="export.x3d")
+      if (!string.Equals(Path.GetFileName(dstFilePath), "export.x3d", StringComparison.OrdinalIgnoreCase))
       {
         return;
       }
@@ -2086,7 +2102,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             File.SetAttributes(sysdbFilePath, dbFileAttributes & ~FileAttributes.ReadOnly);
 
             //clear out projdir and metadir records
-            var conn = new DataConnector(DatabaseType.SQLite, CoreLib.GetDirectoryName(sysdbFilePath), Path.GetFileName(sysdbFilePath));
+            using (var conn = new DataConnector(DatabaseType.SQLite, CoreLib.GetDirectoryName(sysdbFilePath), Path.GetFileName(sysdbFilePath)))
             using (var sysDatabase = new SystemDatabase(new DataConnector(conn, "WCSYS", true)))
             {
               Exception exi = null;
@@ -2100,7 +2116,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
               File.SetAttributes(departPrjFilePath, attributesx & ~FileAttributes.ReadOnly);
               
               Business.Project dstProj = null;
-              var srcUserconn = new DataConnector(dbType, CoreLib.GetDirectoryName(departPrjFilePath), Path.GetFileName(departPrjFilePath));
+              using (var srcUserconn = new DataConnector(dbType, CoreLib.GetDirectoryName(departPrjFilePath), Path.GetFileName(departPrjFilePath)))
               using (var userDatabase = new UserDatabase(new DataConnector(srcUserconn, "WCUSER", true)))
               {
                 dstProj = userDatabase.CurrentProject();
@@ -2123,7 +2139,6 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 userDatabase.Update(dstProj, 1);
                 userDatabase.Commit();
               }
-              srcUserconn.Close();
               File.SetAttributes(departPrjFilePath, attributesx);
               
               ProjectDir dirRecord = sysDatabase.NewProjectDir("New Project Entry", "UKN", false);
@@ -2146,8 +2161,6 @@ namespace TORLATIX.ValvaRia.MediaDistribution
               sysDatabase.Insert(dirRecord, 1);
               sysDatabase.Commit();
             }
-
-            conn.Close();
 
             File.SetAttributes(sysdbFilePath, dbFileAttributes);
 

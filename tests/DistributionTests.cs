@@ -70,6 +70,20 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
         }
 
         [Fact]
+        public void ReportsMediaThatCannotBeCollected()
+        {
+            var set = new SampleSet();
+            set.AddProject("Demo");
+            // A scan media row without its scan folder.
+            set.AddMedia("Demo", "S1", "SCA", null, -1);
+            var distribution = set.NewDistribution(400000);
+
+            Assert.True(set.Distribute(distribution));
+
+            Assert.Contains("ArgumentNullException", File.ReadAllText(distribution.ErrorLogFile));
+        }
+
+        [Fact]
         public void BringsAllDocumentsOfTheOriginalProject()
         {
             var set = new SampleSet();
@@ -85,6 +99,22 @@ namespace TORLATIX.ValvaRia.MediaDistribution.Tests
             set.Distribute(set.NewDistribution(1000000));
 
             Assert.True(File.Exists(set.OnDisk(1, @"Projects\Demo_Filtered\Misc\Docu\sub\d.txt")));
+        }
+
+        [Fact]
+        public void DistributesAProjectWhoseFolderLacksTheOriginalName()
+        {
+            var set = new SampleSet();
+            string original = set.AddProject("Demo");
+            SampleSet.WriteFile(Path.Combine(original, "Misc", "Docu", "d.txt"), 10);
+            MediaSet.ProjectItem project = set.MediaSet.Projects["Demo"];
+            project.PROJ_Root = Path.Combine(set.Root, "Projects", "Inspection");
+            Directory.Move(original, project.PROJ_Root);
+            project.PROJ_IncludeAllDocuments = true;
+
+            Assert.False(set.Distribute(set.NewDistribution(1000000)));
+
+            Assert.True(File.Exists(set.OnDisk(1, @"Projects\Inspection\Misc\Docu\d.txt")));
         }
     }
 }
