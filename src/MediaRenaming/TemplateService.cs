@@ -197,9 +197,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 
 			// Fallback for source types that are neither section nor node types: the first column
 			// bound to the field, whatever its prefix.
-			Type type = source.GetType();
-			if (type != typeof(SecInspection) && type != typeof(Section) && type != typeof(SecObservation) && type != typeof(SecObsMM) &&
-				type != typeof(NodeInspection) && type != typeof(Node) && type != typeof(NodeObservation) && type != typeof(NodeObsMM))
+			if (!IsSectionType(source.GetType()) && !IsNodeType(source.GetType()))
 				dataSourceName = ExtractDataSourceNameForObject(fieldName);
 
 			if (dataSourceName != null)
@@ -239,13 +237,25 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 			return null;
 		}
 
-		private string ExtractDataSourceNameForSections(string fieldName, BaseObjects source)
+		private static bool IsSectionType(Type type)
 		{
-			Type type = source.GetType();
-			if (type == typeof(SecInspection) ||
+			return type == typeof(SecInspection) ||
 				type == typeof(Section) ||
 				type == typeof(SecObservation) ||
-				type == typeof(SecObsMM))
+				type == typeof(SecObsMM);
+		}
+
+		private static bool IsNodeType(Type type)
+		{
+			return type == typeof(NodeInspection) ||
+				type == typeof(Node) ||
+				type == typeof(NodeObservation) ||
+				type == typeof(NodeObsMM);
+		}
+
+		private string ExtractDataSourceNameForSections(string fieldName, BaseObjects source)
+		{
+			if (IsSectionType(source.GetType()))
 			{
 				// Section objects skip data sources with node prefixes so that a field name shared
 				// by node and section columns resolves to the section list.
@@ -262,11 +272,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 
 		private string ExtractDataSourceNameForNodes(string fieldName, BaseObjects source)
 		{
-			Type type = source.GetType();
-			if (type == typeof(NodeInspection) ||
-				type == typeof(Node) ||
-				type == typeof(NodeObservation) ||
-				type == typeof(NodeObsMM))
+			if (IsNodeType(source.GetType()))
 			{
 				// Node objects skip data sources with section prefixes, mirroring the section
 				// lookup.
