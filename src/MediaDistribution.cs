@@ -1066,9 +1066,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       }
       
       
-      foreach (var lightViewerFile in Directory.GetFiles(CleverScanPath, "*", SearchOption.AllDirectories))
+      foreach (var cleverScanFile in Directory.GetFiles(CleverScanPath, "*", SearchOption.AllDirectories))
       {
-        FileInfo fInfo = new FileInfo(lightViewerFile);
+        FileInfo fInfo = new FileInfo(cleverScanFile);
         var target = fInfo.FullName.Replace(CleverScanPath, MEDIA_DIR_CLEVERSCAN);
         ProgressNumber(".");
 
@@ -1542,16 +1542,16 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             if (!aborted)
             {
               // The laser scan data sits in a folder with the video's base name. That whole folder
-              // goes along with the video, and its size is already counted in FileSize through
-              // txtSize.
+              // goes along with the video, and GetVideoFiles has already counted its size in
+              // FileSize.
               if (isLaser)
               {
-                string lstr = Path.Combine(CoreLib.GetDirectoryName(srcFilePath), Path.GetFileNameWithoutExtension(srcFilePath));
-                if (Directory.Exists(lstr))
+                string laserSrcFolder = Path.Combine(CoreLib.GetDirectoryName(srcFilePath), Path.GetFileNameWithoutExtension(srcFilePath));
+                if (Directory.Exists(laserSrcFolder))
                 {
-                  string wstr = Path.Combine(CoreLib.GetDirectoryName(dstFilePath), Path.GetFileNameWithoutExtension(dstFilePath));
+                  string laserDstFolder = Path.Combine(CoreLib.GetDirectoryName(dstFilePath), Path.GetFileNameWithoutExtension(dstFilePath));
 
-                  CoreLib.CopyDirectory(lstr, wstr, true);
+                  CoreLib.CopyDirectory(laserSrcFolder, laserDstFolder, true);
                 }
               }
               CopyCleverScanFiles(dstFilePath, srcFilePath);
@@ -1650,39 +1650,39 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
     public static List<KeyValuePair<String, String>> GetSystemFileList()
     {
-      string d = VXRootPathsProvider.ApplicationRootPath;
-      string e = VXRootPathsProvider.DocumentsRootPath;
+      string applicationRoot = VXRootPathsProvider.ApplicationRootPath;
+      string documentsRoot = VXRootPathsProvider.DocumentsRootPath;
 
       var result = new List<KeyValuePair<String, String>>();
 
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "Assemblies"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Assemblies")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "ValvaRiaMapVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRiaMapVX")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "ValvaRiaVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRiaVX")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "ValvaRia3D"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRia3D")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "Assemblies", "ScanCamViewer"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Assemblies", "ScanCamViewer")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "MetaResources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "MetaResources")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "Modules"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Modules")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "Resources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Resources")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "ScanExplorer"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ScanExplorer")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "PhotoAssistant"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "PhotoAssistant")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "LaserScan"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "LaserScan")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "CleverScan"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "CleverScan")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(d, "ViewerDll"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ViewerDll")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "ValvaRiaMapVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "ValvaRiaMapVX")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "ValvaRiaVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "ValvaRiaVX")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Schemas"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Schemas")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Reports"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Reports")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Resources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Resources")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Master"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Master")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Catalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Templates"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Templates")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Catalogs", "MethodCatalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs", "MethodCatalogs")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Metas"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Metas")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Modules"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Modules")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Config"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Config")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Symbols"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Symbols")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "Logo"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Logo")));
-      result.Add(new KeyValuePair<String, String>(Path.Combine(e, "Common", "DataValidator"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "DataValidator")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "Assemblies"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Assemblies")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "ValvaRiaMapVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRiaMapVX")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "ValvaRiaVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRiaVX")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "ValvaRia3D"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ValvaRia3D")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "Assemblies", "ScanCamViewer"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Assemblies", "ScanCamViewer")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "MetaResources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "MetaResources")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "Modules"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Modules")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "Resources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "Resources")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "ScanExplorer"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ScanExplorer")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "PhotoAssistant"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "PhotoAssistant")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "LaserScan"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "LaserScan")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "CleverScan"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "CleverScan")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(applicationRoot, "ViewerDll"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_PROGRAMS, "ViewerDll")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "ValvaRiaMapVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "ValvaRiaMapVX")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "ValvaRiaVX"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "ValvaRiaVX")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Schemas"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Schemas")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Reports"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Reports")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Resources"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Resources")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Master"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Master")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Catalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Templates"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Templates")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Catalogs", "MethodCatalogs"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Catalogs", "MethodCatalogs")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Metas"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Metas")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Modules"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Modules")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Config"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Config")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Symbols"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Symbols")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "Logo"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "Logo")));
+      result.Add(new KeyValuePair<String, String>(Path.Combine(documentsRoot, "Common", "DataValidator"), Path.Combine(MEDIA_DIR_SYSTEM, MEDIA_DIR_DATA, "Common", "DataValidator")));
 
       return result;
     }
@@ -1781,25 +1781,25 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
             try
             {
-              MediaSet.FileItem file1 = new MediaSet.FileItem();
+              MediaSet.FileItem fileItem = new MediaSet.FileItem();
               
-              file1.FilePath = fileInfo.FullName;
-              file1.FileSize = fileInfo.Length;
-              file1.FileDate = fileInfo.LastAccessTime;
-              file1.FileToLarge = fileInfo.Length >= this.MediaSize;
-              file1.Target = target;
+              fileItem.FilePath = fileInfo.FullName;
+              fileItem.FileSize = fileInfo.Length;
+              fileItem.FileDate = fileInfo.LastAccessTime;
+              fileItem.FileToLarge = fileInfo.Length >= this.MediaSize;
+              fileItem.Target = target;
 
               if((projFile.PROJ_Name+".sdf").ToUpper() == fileInfo.Name.ToUpper() || (projFile.PROJ_Name+".db3").ToUpper() == fileInfo.Name.ToUpper())
               {
-                file1.IsProjectFile = true;
+                fileItem.IsProjectFile = true;
               }
               if((projFile.PROJ_Name+"_Meta.sdf").ToUpper() == fileInfo.Name.ToUpper() || (projFile.PROJ_Name+"_Meta.db3").ToUpper() == fileInfo.Name.ToUpper())
               {
-                file1.IsMetaDatabaseFile = true;
+                fileItem.IsMetaDatabaseFile = true;
               }
 
               // A duplicate target makes Add throw, and that file is then skipped.
-              projFile.ProjectFiles.Add(file1.Target, file1);
+              projFile.ProjectFiles.Add(fileItem.Target, fileItem);
             }
             catch
             {
@@ -1904,7 +1904,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             fileInfo = new FileInfo(file);
             // A folder with the video's base name holds laser data. Its size is added, so disk
             // space covers the whole package.
-            Int64 txtSize = CoreLib.DirectorySize(Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file)), "*", true);
+            Int64 laserFolderSize = CoreLib.DirectorySize(Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file)), "*", true);
 
             ProgressNumber(".");
             
@@ -1916,9 +1916,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             {
               
               fileFromList.FilePath = fileInfo.FullName;
-              fileFromList.FileSize = fileInfo.Length + txtSize;
+              fileFromList.FileSize = fileInfo.Length + laserFolderSize;
               fileFromList.FileDate = fileInfo.LastAccessTime;
-              fileFromList.FileToLarge = fileInfo.Length + txtSize >= this.MediaSize;
+              fileFromList.FileToLarge = fileInfo.Length + laserFolderSize >= this.MediaSize;
               fileFromList.Target = Path.Combine(pathProj, "Video", fileFromList.ObjectType == "LAT" ? "SEC" : fileFromList.ObjectType, fileInfo.Name);
 
               projFile.ObjectsMedia.UpdateObjectsFilesSize(fileFromList);
@@ -1931,9 +1931,9 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 fileFromList = new MediaSet.FileItem();
                 
                 fileFromList.FilePath = fileInfo.FullName;
-                fileFromList.FileSize = fileInfo.Length + txtSize;
+                fileFromList.FileSize = fileInfo.Length + laserFolderSize;
                 fileFromList.FileDate = fileInfo.LastAccessTime;
-                fileFromList.FileToLarge = fileInfo.Length + txtSize >= this.MediaSize;
+                fileFromList.FileToLarge = fileInfo.Length + laserFolderSize >= this.MediaSize;
                 fileFromList.ObjectType = System.IO.Path.GetFileNameWithoutExtension(p);
                 fileFromList.Target = target;
                 
@@ -1977,29 +1977,29 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 ProgressNumber(".");
                 target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
                 target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
-                MediaSet.FileItem file1;
+                MediaSet.FileItem fileItem;
                 if (projFile.ObjectsMedia[mainObjectId].ContainsKey(target.ToUpperInvariant()))
                 {
-                  file1 = projFile.ObjectsMedia[mainObjectId][target.ToUpperInvariant()];
-                  file1.FilePath = fileInfo.FullName;
-                  file1.FileSize = fileInfo.Length;
-                  file1.FileDate = fileInfo.LastAccessTime;
-                  file1.FileToLarge = fileInfo.Length >= this.MediaSize;
-                  projFile.ObjectsMedia.UpdateObjectsFilesSize(file1);
+                  fileItem = projFile.ObjectsMedia[mainObjectId][target.ToUpperInvariant()];
+                  fileItem.FilePath = fileInfo.FullName;
+                  fileItem.FileSize = fileInfo.Length;
+                  fileItem.FileDate = fileInfo.LastAccessTime;
+                  fileItem.FileToLarge = fileInfo.Length >= this.MediaSize;
+                  projFile.ObjectsMedia.UpdateObjectsFilesSize(fileItem);
                 }
                 else
                 {
                   try
                   {
-                    file1 = new MediaSet.FileItem();
-                    file1.FilePath = fileInfo.FullName;
-                    file1.FileSize = fileInfo.Length;
-                    file1.FileDate = fileInfo.LastAccessTime;
-                    file1.FileToLarge = fileInfo.Length >= this.MediaSize;
-                    file1.Target = target;
-                    file1.MainObjectId = mainObjectId;
-                    projFile.ObjectsMedia.AddFile(file1);
-                    projFile.ObjectsMedia.UpdateObjectsFilesSize(file1);
+                    fileItem = new MediaSet.FileItem();
+                    fileItem.FilePath = fileInfo.FullName;
+                    fileItem.FileSize = fileInfo.Length;
+                    fileItem.FileDate = fileInfo.LastAccessTime;
+                    fileItem.FileToLarge = fileInfo.Length >= this.MediaSize;
+                    fileItem.Target = target;
+                    fileItem.MainObjectId = mainObjectId;
+                    projFile.ObjectsMedia.AddFile(fileItem);
+                    projFile.ObjectsMedia.UpdateObjectsFilesSize(fileItem);
                   }
                   catch (Exception)
                   {
@@ -2014,29 +2014,29 @@ namespace TORLATIX.ValvaRia.MediaDistribution
               target = fileInfo.FullName.Replace(pathRoot+Path.DirectorySeparatorChar, "");
               target = Path.Combine(pathProj, target.Substring(target.IndexOf(Path.DirectorySeparatorChar)+1));
 
-              MediaSet.FileItem file1;
+              MediaSet.FileItem fileItem;
               if (projFile.OtherFiles.ContainsKey(target.ToUpperInvariant()))
               {
-                file1 = projFile.OtherFiles[target.ToUpperInvariant()];
+                fileItem = projFile.OtherFiles[target.ToUpperInvariant()];
 
-                file1.FilePath = fileInfo.FullName;
-                file1.FileSize = fileInfo.Length;
-                file1.FileDate = fileInfo.LastAccessTime;
-                file1.FileToLarge = fileInfo.Length >= this.MediaSize;
+                fileItem.FilePath = fileInfo.FullName;
+                fileItem.FileSize = fileInfo.Length;
+                fileItem.FileDate = fileInfo.LastAccessTime;
+                fileItem.FileToLarge = fileInfo.Length >= this.MediaSize;
               }
               else
               {
                 try
                 {
-                  file1 = new MediaSet.FileItem();
+                  fileItem = new MediaSet.FileItem();
                   
-                  file1.FilePath = fileInfo.FullName;
-                  file1.FileSize = fileInfo.Length;
-                  file1.FileDate = fileInfo.LastAccessTime;
-                  file1.FileToLarge = fileInfo.Length >= this.MediaSize;
-                  file1.Target = target;
+                  fileItem.FilePath = fileInfo.FullName;
+                  fileItem.FileSize = fileInfo.Length;
+                  fileItem.FileDate = fileInfo.LastAccessTime;
+                  fileItem.FileToLarge = fileInfo.Length >= this.MediaSize;
+                  fileItem.Target = target;
                   
-                  projFile.OtherFiles.Add(file1.Target, file1);
+                  projFile.OtherFiles.Add(fileItem.Target, fileItem);
                 }
                 catch(Exception)
                 {
@@ -2112,8 +2112,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
               conn.ExecuteCommand("DELETE FROM METADIR", ref exi);
 
               //update project database so users can open Viewer version
-              FileAttributes attributesx = File.GetAttributes(departPrjFilePath);
-              File.SetAttributes(departPrjFilePath, attributesx & ~FileAttributes.ReadOnly);
+              FileAttributes prjFileAttributes = File.GetAttributes(departPrjFilePath);
+              File.SetAttributes(departPrjFilePath, prjFileAttributes & ~FileAttributes.ReadOnly);
               
               Business.Project dstProj = null;
               using (var srcUserconn = new DataConnector(dbType, CoreLib.GetDirectoryName(departPrjFilePath), Path.GetFileName(departPrjFilePath)))
@@ -2139,7 +2139,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 userDatabase.Update(dstProj, 1);
                 userDatabase.Commit();
               }
-              File.SetAttributes(departPrjFilePath, attributesx);
+              File.SetAttributes(departPrjFilePath, prjFileAttributes);
               
               ProjectDir dirRecord = sysDatabase.NewProjectDir("New Project Entry", "UKN", false);
 
