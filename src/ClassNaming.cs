@@ -40,8 +40,6 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         
         public MediaNaming(BaseConfig config, string composeName)
         {
-            m_config = null;
-            m_composeName = null;
             m_config = config;
             m_composeName = composeName;
         }

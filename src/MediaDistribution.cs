@@ -164,11 +164,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
       {
         text += "Project(s)         = <none>"+newLine;
       }
-      text += "Expected Size      = "+ (Int64)Math.Ceiling(((double)size) / (double)MediaSet.ConvertValue)+" MB"+newLine;
+      text += "Expected Size      = "+ (Int64)Math.Ceiling(size / MediaSet.ConvertValue)+" MB"+newLine;
 
       // The disk estimate adds 25% to the project size. For example, 10 GB on 4.7 GB disks gives
       // ceil(12.5 / 4.7) = 3.
-      NeededMedias = (Int64)Math.Ceiling((1.25 * (double)size) / (double)this.MediaSize);
+      NeededMedias = (Int64)Math.Ceiling(1.25 * size / this.MediaSize);
 
       return text;
     }
@@ -188,7 +188,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
         case 21: text += "Media Type         = Web"+newLine;               break;
         default: text += "Media Type         = <unknown>"+newLine;         break;
       }
-      text += "Media Size         = "+(Int64)Math.Ceiling(((double)this.MediaSize) / (double)MediaSet.ConvertValue)+" MB"+newLine;
+      text += "Media Size         = "+(Int64)Math.Ceiling(this.MediaSize / MediaSet.ConvertValue)+" MB"+newLine;
       text += "Needed Medias      = "+m_neededMedias.ToString()+" (expected)"+newLine;
       text += "Media Folder       = "+m_mediaFolder+newLine;
       text += "Separate projects  = "+SeparateProjects.ToString()+newLine;
@@ -904,13 +904,11 @@ namespace TORLATIX.ValvaRia.MediaDistribution
 
     private void ReportAndCleanAfterUnsuccessfulDistribution(string errorMsg="Unknown error occurred. Quitting media distribution!")
     {
-      string msg = errorMsg;
-      
-      ProgressMessage(msg, Color.Red, FontStyle.Bold);
-      WriteProcessText(msg, true);
+      ProgressMessage(errorMsg, Color.Red, FontStyle.Bold);
+      WriteProcessText(errorMsg, true);
       this.CloseProcessLogger();
       
-      WriteErrorText(msg);
+      WriteErrorText(errorMsg);
       this.CloseErrorLogger();
 
       m_userDatabase?.Dispose();
@@ -999,7 +997,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
           {
             string lightViewerTmpFilePathRoot = Path.Combine(Path.GetTempPath(), "TORLATIX", "LightViewer");
 
-            foreach (var lightviewerFileItem in Directory.GetFiles(Path.Combine(Path.GetTempPath(), "TORLATIX", "LightViewer"), "*", SearchOption.AllDirectories))
+            foreach (var lightviewerFileItem in Directory.GetFiles(lightViewerTmpFilePathRoot, "*", SearchOption.AllDirectories))
             {
               FileInfo fInfo = new FileInfo(lightviewerFileItem);
               // The target is the path relative to the temp root. The + 1 drops the separator.
@@ -1165,8 +1163,8 @@ namespace TORLATIX.ValvaRia.MediaDistribution
           // Only the database files that match the project's database type are copied: .sdf for
           // SQL Server and .db3 for SQLite. The other kind is skipped so it is neither counted nor
           // indexed.
-          if ((fileExtension == ".sdf".ToLowerInvariant() && project.PROJ_DbType != DatabaseType.SQLServer) ||
-             (fileExtension == ".db3".ToLowerInvariant() && project.PROJ_DbType != DatabaseType.SQLite))
+          if ((fileExtension == ".sdf" && project.PROJ_DbType != DatabaseType.SQLServer) ||
+             (fileExtension == ".db3" && project.PROJ_DbType != DatabaseType.SQLite))
           {
             continue;
           }
@@ -1216,8 +1214,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
               // This sets up the project folder tree on the new disk. It takes the first segment
               // of file.Target, which is the project folder name. A target with no separator makes
               // Substring throw, and the empty catch then skips the tree setup.
-              V9FileStructure _fileStructure= new V9FileStructure(Path.Combine(m_dstDiskFolder, projDir.Substring(1), file.Target.Substring(0, file.Target.IndexOf(Path.DirectorySeparatorChar))));
-              _fileStructure.Create();
+              new V9FileStructure(Path.Combine(m_dstDiskFolder, projDir.Substring(1), file.Target.Substring(0, file.Target.IndexOf(Path.DirectorySeparatorChar)))).Create();
             }
             catch { }
 

@@ -82,7 +82,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
                 // Rounds up to whole MB, so any non-zero size counts as at least 1 MB. Example:
                 // 1,048,577 bytes / 1,048,576 = 1.000001, reported as 2 MB. Summing per-file MB
                 // values can therefore exceed this total.
-                return (long)Math.Ceiling((double)SystemSize / MediaSet.ConvertValue);
+                return (long)Math.Ceiling(SystemSize / MediaSet.ConvertValue);
             }
         }
 
@@ -102,7 +102,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             /// Rounded up per file, the same way as SystemSizeMB; 0 bytes gives 0 MB.
             /// </summary>
             public long FileSizeMB
-            { get { return (long)Math.Ceiling((double)FileSize / MediaSet.ConvertValue); } }
+            { get { return (long)Math.Ceiling(FileSize / MediaSet.ConvertValue); } }
 
             public DateTime FileDate { get; set; }
 
@@ -204,7 +204,7 @@ namespace TORLATIX.ValvaRia.MediaDistribution
             {
                 get
                 {
-                    return (long)Math.Ceiling((double)PROJ_Size / MediaSet.ConvertValue);
+                    return (long)Math.Ceiling(PROJ_Size / MediaSet.ConvertValue);
                 }
             }
 
