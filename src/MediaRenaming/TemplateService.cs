@@ -218,21 +218,21 @@ namespace TORLATIX.ValvaRia.MediaDistribution.MediaRenaming
 
 			// Only the first list entry whose Internal equals the raw text is used; if nothing
 			// matches, the raw text is returned.
-			DataSourceListItem format = this.valueList[dataSourceName].FirstOrDefault(f => f.Internal == rawValue);
+			DataSourceListItem listItem = this.valueList[dataSourceName].FirstOrDefault(f => f.Internal == rawValue);
 
-			if (format == null)
+			if (listItem == null)
 				return rawValue;
 
-			return format.Item;
+			return listItem.Item;
 		}
 
 		private string ExtractDataSourceNameForObject(string fieldName)
 		{
-			ColumnBoundItem source = columnDefinitions.
+			ColumnBoundItem column = columnDefinitions.
 				FirstOrDefault(f => f.BoundColumnName == fieldName);
 
-			if (source != null)
-				return source.DataSourceName;
+			if (column != null)
+				return column.DataSourceName;
 
 			return null;
 		}
